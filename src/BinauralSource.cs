@@ -1,5 +1,5 @@
 using UnityEngine;
-using Spatial;
+using static DreadAmbience.Spatial;
 
 namespace DreadAmbience{
 public class BinauralSource:MonoBehaviour{
