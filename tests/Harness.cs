@@ -41,6 +41,9 @@ Enabled = false
 
         public Session Start(params string[] args)
         {
+            // Each test is a fresh launch of the game: nothing has been borrowed from it yet.
+            foreach (var f in typeof(DreadAmbience.GameSounds).GetFields())
+                if (f.FieldType == typeof(UnityEngine.AudioClip)) f.SetValue(null, null);
             var options = Options.Parse(args.Concat(new[] { "--root", Root }).ToArray());
             Session = Session.Start(options, print: false);
             return Session;
@@ -69,6 +72,17 @@ Enabled = false
             w.Write(rate * channels * bits / 8); w.Write((short)(channels * bits / 8)); w.Write(bits);
             w.Write("data".ToCharArray()); w.Write(data.Length); w.Write(data);
             return ms.ToArray();
+        }
+
+        /// <summary>A file of the given bytes in the plug-in folder.</summary>
+        public void Raw(string file, byte[] bytes) => File.WriteAllBytes(Path.Combine(PluginFolder, file), bytes);
+
+        /// <summary>The target threat of the newest DebugLogging line.</summary>
+        public float Target()
+        {
+            var line = Session.Log.Last(l => l.StartsWith("threat="));
+            return float.Parse(System.Text.RegularExpressions.Regex.Match(line, @"target=([\d.]+)").Groups[1].Value,
+                System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public IEnumerable<SoundEvent> Sounds(string clipPart) => Session.Sounds.Where(s => s.Clip.Contains(clipPart));
