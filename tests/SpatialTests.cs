@@ -80,8 +80,9 @@ namespace Tests
             Assert.All(beds, b => Assert.InRange(Vector3.Distance(b.transform.position, listener.position), 9f, 15f));
 
             s.World.Manager.dungeonGenerator.Generator.DungeonFlow.name = "Level2Flow";
+            float changed = s.Clock;
             s.Run(2.1f);
-            Assert.Equal(2, h.Sounds("DA_manor-dronea_1").Count());
+            Assert.Equal(2, h.Sounds("DA_manor-dronea_1").Count(e => e.Time >= changed));
         }
     }
 }
