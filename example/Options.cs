@@ -54,6 +54,8 @@ namespace Example
         public float Insanity;
         public float FogVolume = -1f, GlobalFog = -1f;
         public bool CrewAtDoor, DoorsOpen;
+        /// <summary>Leaves out the prefabs the plug-in borrows game sounds from.</summary>
+        public bool NoBorrowed;
 
         internal static float Number(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
@@ -82,6 +84,7 @@ namespace Example
                     case "--global-fog": o.GlobalFog = Number(Next()); break;
                     case "--crew-at-door": o.CrewAtDoor = true; break;
                     case "--doors-open": o.DoorsOpen = true; break;
+                    case "--no-borrowed": o.NoBorrowed = true; break;
                     default: throw new ArgumentException("unknown option " + args[i]);
                 }
             }

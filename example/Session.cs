@@ -51,6 +51,8 @@ namespace Example
             ManualLogSource.Logged += s.OnLog;
             Engine.SoundStarted += s.OnSound;
             Engine.Clear();
+            // Setup steps take no game time, so what it starts is at 0 on the run's clock.
+            s.StartedAt = Time.time;
             var root = Path.GetFullPath(options.Root);
             Paths.PluginPath = Path.Combine(root, "BepInEx", "plugins");
             Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
@@ -58,7 +60,6 @@ namespace Example
             LoadPlugins();
             s.World = World.Build(options);
             s.WaitForSetup();
-            s.StartedAt = Time.time;
             return s;
         }
 

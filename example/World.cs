@@ -49,7 +49,7 @@ namespace Example
             w.BuildShip();
             w.BuildPlayer();
             w.BuildWeather();
-            w.BuildPrefabs();
+            if (!o.NoBorrowed) w.BuildPrefabs();
             foreach (var e in o.Enemies) w.AddEnemy(e);
             return w;
         }
