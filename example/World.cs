@@ -226,7 +226,7 @@ namespace Example
             var walkie = Make("Walkie-talkie", feet + new Vector3(0.3f, 1.2f, 0.3f), Player.transform);
             Walkie = walkie.AddComponent<WalkieTalkie>();
             Walkie.isBeingUsed = options.Walkie != "off";
-            Walkie.insertedBattery = new Battery { empty = options.Walkie == "empty", charge = options.Walkie == "empty" ? 0f : 1f };
+            Walkie.insertedBattery = new Battery { empty = options.Walkie == "empty" };
             Walkie.startTransmissionSFX = Silents("Walkie.start", 2, 0.4f);
             Walkie.stopTransmissionSFX = Silents("Walkie.stop", 2, 0.4f);
 

@@ -31,7 +31,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         /// <summary>The plug-in's DLL as installed in <see cref="Paths.PluginPath"/>.</summary>
         public string Location { get; internal set; }
     }
@@ -41,7 +40,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Location = Path.Combine(Paths.PluginPath, Path.GetFileName(GetType().Assembly.Location)) };
+            Info = new PluginInfo { Location = Path.Combine(Paths.PluginPath, Path.GetFileName(GetType().Assembly.Location)) };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
@@ -56,16 +55,16 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        readonly string sourceName;
         /// <summary>Every line logged by any source: level, source, message.</summary>
         public static event Action<string, string, string> Logged;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         void Log(string level, object data)
         {
-            Console.WriteLine($"[{level}:{SourceName}] {data}");
-            Logged?.Invoke(level, SourceName, Convert.ToString(data, CultureInfo.InvariantCulture));
+            Console.WriteLine($"[{level}:{sourceName}] {data}");
+            Logged?.Invoke(level, sourceName, Convert.ToString(data, CultureInfo.InvariantCulture));
         }
 
         public void LogInfo(object data) => Log("Info", data);

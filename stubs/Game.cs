@@ -122,7 +122,7 @@ public class TerminalAccessibleObject : MonoBehaviour { public bool isBigDoor, i
 public class SteamValveHazard : MonoBehaviour { public bool valveHasBurst, valveHasBeenRepaired; public float currentFogSize; }
 public class HangarShipDoor : MonoBehaviour { public Transform outsideDoorPoint; }
 
-public class Battery { public bool empty; public float charge = 1f; }
+public class Battery { public bool empty; }
 public class GrabbableObject : MonoBehaviour { public bool isBeingUsed; public Battery insertedBattery; }
 public class WalkieTalkie : GrabbableObject { public AudioClip[] startTransmissionSFX, stopTransmissionSFX; }
 public class FlashlightItem : GrabbableObject { public Light flashlightBulb, flashlightBulbGlow; }

@@ -54,11 +54,18 @@ namespace Tests
             Assert.All(h.Sounds("DA_stepg_a"), e => Assert.InRange(e.Distance, 5.5f, 10.5f));
         }
 
+        /// <summary>Outside events every 20 s, from a brush pack alone.</summary>
+        static Harness Brush()
+        {
+            var h = new Harness(ScareTests.Only("Events/OutsideEvents") + "[Events]\nOutsideMinInterval = 20\nOutsideMaxInterval = 20\n");
+            h.Pack("brush_a");
+            return h;
+        }
+
         [Fact]
         public void Job28_SomethingMovesInTheBrushFromEvening()
         {
-            using var h = new Harness(ScareTests.Only("Events/OutsideEvents") + "[Events]\nOutsideMinInterval = 20\nOutsideMaxInterval = 20\n");
-            h.Pack("brush_a");
+            using var h = Brush();
             var s = h.Start("--where", "outside", "--time", "0.4");
             s.Run(120f);
             Assert.Empty(h.Sounds("DA_brush_a"));
@@ -71,8 +78,7 @@ namespace Tests
         [Fact]
         public void Job28_LowVisibilityBringsThemEarlierAndCloser()
         {
-            using var h = new Harness(ScareTests.Only("Events/OutsideEvents") + "[Events]\nOutsideMinInterval = 20\nOutsideMaxInterval = 20\n");
-            h.Pack("brush_a");
+            using var h = Brush();
             var s = h.Start("--where", "outside", "--time", "0.25", "--fog-volume", "20");
             s.Run(60f);
             Assert.Contains("Low visibility outside: fog volume 'Fog volume' (20m). Outside events come earlier and more often.", s.Log);
@@ -103,8 +109,7 @@ namespace Tests
         [Fact]
         public void Rules_GoingInsideResetsTheOutsideSchedule()
         {
-            using var h = new Harness(ScareTests.Only("Events/OutsideEvents") + "[Events]\nOutsideMinInterval = 20\nOutsideMaxInterval = 20\n");
-            h.Pack("brush_a");
+            using var h = Brush();
             var s = h.Start("--where", "outside", "--time", "0.5");
             s.Run(30f);
             s.World.Player.isInsideFactory = true;
