@@ -97,7 +97,7 @@ namespace Example
             }
         }
 
-        /// <summary>Lines logged since the run's clock started, or all of them.</summary>
+        /// <summary>Whether the plug-in has logged a line holding <paramref name="part"/>.</summary>
         public bool Logged(string part) => Log.Exists(l => l.Contains(part));
 
         void OnLog(string level, string source, string message) => Log.Add(message);
