@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -23,17 +22,10 @@ namespace Example
 
         public PlayerControllerB Player, Crewmate;
         public Camera Camera;
-        public WalkieTalkie Walkie;
         public FlashlightItem Flashlight;
         public StartOfRound Round;
         public RoundManager Manager;
         public TimeOfDay Day;
-        public readonly List<DoorLock> Doors = new List<DoorLock>();
-        public DoorLock ClosedDoorAhead;
-        public TerminalAccessibleObject BigDoor;
-        public SteamValveHazard Valve;
-        public EnemyVent Vent;
-        public readonly List<EnemyAI> Enemies = new List<EnemyAI>();
         readonly Options options;
         float walkClock;
 
@@ -149,24 +141,21 @@ namespace Example
                 Manager.allPoweredLights.Add(light);
             }
 
-            foreach (float z in new[] { 10f, 18f, 26f }) Doors.Add(Door(new Vector3(1.5f, F + 1f, z)));
-            ClosedDoorAhead = Door(new Vector3(0f, F + 1f, 39.9f));
-            Doors.Add(ClosedDoorAhead);
+            foreach (float z in new[] { 10f, 18f, 26f }) Door(new Vector3(1.5f, F + 1f, z));
+            Door(new Vector3(0f, F + 1f, 39.9f));
 
-            BigDoor = Make("Big door", new Vector3(-1.5f, F + 1.5f, 32f)).AddComponent<TerminalAccessibleObject>();
-            BigDoor.isBigDoor = true;
+            Make("Big door", new Vector3(-1.5f, F + 1.5f, 32f)).AddComponent<TerminalAccessibleObject>().isBigDoor = true;
 
-            var vent = Make("Vent", new Vector3(0f, F + 3.3f, 12f));
-            Vent = vent.AddComponent<EnemyVent>();
-            Vent.ventAudio = vent.AddComponent<AudioSource>();
-            Vent.ventCrawlSFX = Silent("Vent.crawl", 9f);
+            var vent = Make("Vent", new Vector3(0f, F + 3.3f, 12f)).AddComponent<EnemyVent>();
+            vent.ventAudio = vent.gameObject.AddComponent<AudioSource>();
+            vent.ventCrawlSFX = Silent("Vent.crawl", 9f);
 
-            Valve = Make("Steam valve", new Vector3(1.2f, F + 1.5f, 14f)).AddComponent<SteamValveHazard>();
-            Valve.valveHasBurst = true;
-            Valve.currentFogSize = 1f;
+            var valve = Make("Steam valve", new Vector3(1.2f, F + 1.5f, 14f)).AddComponent<SteamValveHazard>();
+            valve.valveHasBurst = true;
+            valve.currentFogSize = 1f;
         }
 
-        DoorLock Door(Vector3 at)
+        static void Door(Vector3 at)
         {
             var go = Make("Door", at);
             var door = go.AddComponent<DoorLock>();
@@ -175,7 +164,6 @@ namespace Example
             var anim = go.AddComponent<AnimatedObjectTrigger>();
             anim.boolTrueAudios = Silents("Door.open", 2, 1.5f);
             anim.boolFalseAudios = Silents("Door.close", 2, 1f);
-            return door;
         }
 
         /// <summary>The landed ship: a hull of walls round (40, 0, 0), its door on the -z side.</summary>
@@ -224,18 +212,18 @@ namespace Example
             Player.helmetLight.type = LightType.Spot;
 
             var walkie = Make("Walkie-talkie", feet + new Vector3(0.3f, 1.2f, 0.3f), Player.transform);
-            Walkie = walkie.AddComponent<WalkieTalkie>();
-            Walkie.isBeingUsed = options.Walkie != "off";
-            Walkie.insertedBattery = new Battery { empty = options.Walkie == "empty" };
-            Walkie.startTransmissionSFX = Silents("Walkie.start", 2, 0.4f);
-            Walkie.stopTransmissionSFX = Silents("Walkie.stop", 2, 0.4f);
+            var talkie = walkie.AddComponent<WalkieTalkie>();
+            talkie.isBeingUsed = options.Walkie != "off";
+            talkie.insertedBattery = new Battery { empty = options.Walkie == "empty" };
+            talkie.startTransmissionSFX = Silents("Walkie.start", 2, 0.4f);
+            talkie.stopTransmissionSFX = Silents("Walkie.stop", 2, 0.4f);
 
             var flashlight = Make("Flashlight", feet + new Vector3(-0.3f, 1.2f, 0.3f), Player.transform);
             Flashlight = flashlight.AddComponent<FlashlightItem>();
             Flashlight.flashlightBulb = Make("Bulb", flashlight.transform.position, flashlight.transform).AddComponent<Light>();
             Flashlight.flashlightBulbGlow = Make("Glow", flashlight.transform.position, flashlight.transform).AddComponent<Light>();
             Flashlight.flashlightBulbGlow.enabled = false;
-            Player.ItemSlots[0] = Walkie;
+            Player.ItemSlots[0] = talkie;
             Player.ItemSlots[1] = Flashlight;
 
             Crewmate = MakePlayer("Crewmate", options.CrewAtDoor ? Round.outsideDoorPosition.position + Vector3.back * 2f : new Vector3(60f, 0f, -30f), 0f, 2);
@@ -342,7 +330,6 @@ namespace Example
             e.targetPlayer = spec.Chase || spec.Target ? Player : null;
             e.movingTowardsTargetPlayer = spec.Chase;
             Manager.SpawnedEnemies.Add(e);
-            Enemies.Add(e);
             return e;
         }
     }

@@ -49,16 +49,15 @@ Enabled = false
             return Session;
         }
 
-        /// <summary>A 16-bit mono WAV of a tone, named key_variant.wav, in the plug-in folder (or a subfolder).</summary>
-        public string Pack(string name, float seconds = 1f, int rate = 44100, string subfolder = null)
+        /// <summary>A 16-bit mono WAV of a tone, named key_variant.wav, in the plug-in folder.</summary>
+        public string Pack(string name, float seconds = 1f)
         {
-            var folder = subfolder == null ? PluginFolder : Path.Combine(PluginFolder, subfolder);
-            Directory.CreateDirectory(folder);
+            const int rate = 44100;
             int n = (int)(seconds * rate);
             var samples = new byte[n * 2];
             for (int i = 0; i < n; i++)
                 BitConverter.GetBytes((short)(Math.Sin(i * 2 * Math.PI * 440 / rate) * 12000)).CopyTo(samples, i * 2);
-            var path = Path.Combine(folder, name + ".wav");
+            var path = Path.Combine(PluginFolder, name + ".wav");
             File.WriteAllBytes(path, Wav(1, 1, rate, 16, samples));
             return path;
         }
@@ -74,8 +73,13 @@ Enabled = false
             return ms.ToArray();
         }
 
-        /// <summary>A file of the given bytes in the plug-in folder.</summary>
-        public void Raw(string file, byte[] bytes) => File.WriteAllBytes(Path.Combine(PluginFolder, file), bytes);
+        /// <summary>A file of the given bytes in the plug-in folder, or a folder below it.</summary>
+        public void Raw(string file, byte[] bytes)
+        {
+            var path = Path.Combine(PluginFolder, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, bytes);
+        }
 
         /// <summary>The target threat of the newest DebugLogging line.</summary>
         public float Target()

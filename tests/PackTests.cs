@@ -25,9 +25,7 @@ namespace Tests
             // 24-bit stereo, left 0.25 and right -0.5.
             h.Raw("drone_stereo.wav", Harness.Wav(1, 2, 48000, 24, Frames(4800, 0, 0, 0x20, 0, 0, 0xC0)));
             // 32-bit float, six channels of 0.5, in a subfolder.
-            Directory.CreateDirectory(Path.Combine(h.PluginFolder, "pack"));
-            File.WriteAllBytes(Path.Combine(h.PluginFolder, "pack", "tension_six.wav"),
-                Harness.Wav(3, 6, 44100, 32, Frames(4410, Enumerable.Repeat(BitConverter.GetBytes(0.5f), 6).SelectMany(b => b).ToArray())));
+            h.Raw("pack/tension_six.wav", Harness.Wav(3, 6, 44100, 32, Frames(4410, Enumerable.Repeat(BitConverter.GetBytes(0.5f), 6).SelectMany(b => b).ToArray())));
             h.Pack("groan_low");
             h.Pack("sting");
             h.Raw("heartbeat_bad.wav", Encoding.ASCII.GetBytes("RIFX" + new string(' ', 60)));
