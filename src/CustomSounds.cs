@@ -113,8 +113,9 @@ public static class CustomSounds
             {
                 dataOffset = pos + 8;
                 // A data chunk that claims more bytes than the file holds is cut to what is
-                // actually there.
-                dataLen = Math.Min(size, b.Length - dataOffset);
+                // actually there. Streaming encoders write 0xFFFFFFFF (read as -1) for an unknown
+                // size: the data then runs to the end of the file.
+                dataLen = size < 0 ? b.Length - dataOffset : Math.Min(size, b.Length - dataOffset);
                 break;
             }
             // RIFF chunks are padded to an even length, so an odd size gets one more byte: a chunk
@@ -130,6 +131,8 @@ public static class CustomSounds
         // Partial frames at the end are dropped: 16-bit stereo with 4003 data bytes gives 1000
         // frames, or 2000 floats.
         int frames = dataLen / (bytesPerSample * channels);
+        // The engine makes no clip of zero samples.
+        if (frames == 0) throw new Exception("no audio data");
         // Unity audio can be mono or stereo. Keep stereo as stereo, anything else as mono.
         int outChannels = channels == 2 ? 2 : 1;
         var data = new float[frames * outChannels];

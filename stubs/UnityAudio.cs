@@ -25,8 +25,9 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
+        /// <summary>As in the engine, a clip of no samples is refused.</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+            lengthSamples <= 0 ? throw new ArgumentException("Length of created clip must be larger than 0") : new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] values, int offsetSamples)
         {

@@ -95,9 +95,14 @@ namespace Tests
                 ("data", Frames(50, 0x00, 0x40), 100)));
             // The data chunk claims more than the file holds, and ends in half a frame.
             h.Raw("drone_cut.wav", Riff(("fmt ", Fmt(1, 2, 16), 16), ("data", Frames(100, 0, 0x40, 0, 0xC0).Append((byte)1).ToArray(), 1000)));
+            h.Raw("d_empty.wav", Riff(("fmt ", Fmt(1, 1, 16), 16), ("data", new byte[0], 0)));
+            // A streaming encoder's unknown-size marker: the data runs to the end of the file.
+            h.Raw("stream_marker.wav", Riff(("fmt ", Fmt(1, 1, 16), 16), ("data", Frames(50, 0x00, 0x40), -1)));
             var s = h.Start();
 
             Assert.Contains("Skipping a_short.wav: not a RIFF wav", s.Log);
+            Assert.Contains("Skipping d_empty.wav: no audio data", s.Log);
+            Assert.Equal(50, DreadAmbience.CustomSounds.Pick("stream").samples);
             Assert.Contains("Skipping b_nodata.wav: no data chunk", s.Log);
             Assert.Contains("Skipping c_8bit.wav: unsupported format 1/8-bit (use 16-bit PCM)", s.Log);
             var odd = h.Sounds("DA_tension_odd").Single().Source.clip;
