@@ -18,6 +18,8 @@ namespace DreadAmbience
         float hold;
         int holdCount;
         int dropLeft, dropState;
+        // kept between buffers, so a dropout glides on across them
+        float drop = 1f;
         /// <summary>
         /// A negative cHp marks the coefficients as not yet computed. They are built on the first
         /// audio callback from the output sample rate.
@@ -40,7 +42,6 @@ namespace DreadAmbience
                 cLp = 1f - Mathf.Exp(-2f * Mathf.PI * 2600f / sr);
             }
             int frames = data.Length / channels;
-            float drop = 1f;
             for (int i = 0; i < frames; i++)
             {
                 float x = 0f;

@@ -191,6 +191,27 @@ Enabled = false
             Assert.NotNull(voice.Source.GetComponent<RadioFilter>());
         }
 
+        [Fact]
+        public void Job16_TheRadioFilterSoundsTheSameInWholeOrFrameSizedBuffers()
+        {
+            using var h = new Harness(Harness.Quiet);
+            h.Start();
+            var read = typeof(RadioFilter).GetMethod("OnAudioFilterRead", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var whole = new float[48000 * 2 * 2];
+            for (int i = 0; i < whole.Length; i++) whole[i] = Mathf.Sin(i / 2 * 0.05f) * 0.5f;
+            var blocks = (float[])whole.Clone();
+            read.Invoke(new GameObject("Whole").AddComponent<RadioFilter>(), new object[] { whole, 2 });
+            // A frame at 60 per second is 800 stereo frames: a dropout outlasts it and must glide on.
+            var split = new GameObject("Split").AddComponent<RadioFilter>();
+            for (int at = 0; at < blocks.Length; at += 1600)
+            {
+                var block = blocks[at..(at + 1600)];
+                read.Invoke(split, new object[] { block, 2 });
+                block.CopyTo(blocks, at);
+            }
+            Assert.Equal(whole, blocks);
+        }
+
         [Theory]
         [InlineData("off")]
         [InlineData("empty")]
