@@ -137,8 +137,8 @@ public static class Spatial
         if (clip == null) return null;
 
         var go = new GameObject("DA_Loop_" + name);
-        // Parent it to an enemy object so scene unloads clean it up
-        go.transform.SetParent(keepAlive, true);
+        // Parent it to an enemy object so scene unloads clean it up, and so it sits at and follows it
+        go.transform.SetParent(keepAlive, false);
 
         var src = go.AddComponent<AudioSource>();
         src.clip = clip;
