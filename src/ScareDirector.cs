@@ -2082,8 +2082,9 @@ namespace DreadAmbience
             float lo = Plugin.WeatherMinInterval.Value;
             float hi = Mathf.Max(lo, Plugin.WeatherMaxInterval.Value);
             nextWeather = Time.time + R(lo, hi) * InsanityFactor();
-            // Keeps a regular outside event from following within 25–45 s.
-            nextOutside = Mathf.Max(nextOutside, Time.time + R(25f, 45f));
+            // Keeps a regular outside event from following within 25–45 s. An unset schedule stays
+            // unset, so the first outside event still waits its 40–100 s.
+            if (nextOutside >= 0f) nextOutside = Mathf.Max(nextOutside, Time.time + R(25f, 45f));
             StartCoroutine(RunOutside(WeatherEvent(p, w)));
         }
 
