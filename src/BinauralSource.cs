@@ -55,7 +55,7 @@ public class BinauralSource:MonoBehaviour{
   float fcL=cut*Mathf.Lerp(1f,0.12f,lL), fcR=cut*Mathf.Lerp(1f,0.12f,lR);
   // ITD: source toward right -> right ear reached first (delay left line)
   float itdSec=0.00066f*lat;
-  const float headShadow=0.5f, headLift=1.12f, behindGain=0.7f;
+  const float headShadow=0.5f, headLift=1.12f;
   // For example, lat=1 at 48000 Hz gives 31.68 samples of delay on the left and 0 on the right.
   tDelayL=Mathf.Max(0,itdSec*sampleRate);
   tDelayR=Mathf.Max(0,-itdSec*sampleRate);
@@ -96,14 +96,14 @@ public class BinauralSource:MonoBehaviour{
    // silenced.
    float m=0f; for(int c=0;c<channels;c++)m+=data[off+c]; m/=channels;
    ring[writePos]=m;
-   float dlA=dl+(qdl-dl)*u, dlB=dr+(qdr-dr)*u;
-   float L=ReadFrac(writePos,dlA,mask);
-   float R=ReadFrac(writePos,dlB,mask);
+   float delayL=dl+(qdl-dl)*u, delayR=dr+(qdr-dr)*u;
+   float L=ReadFrac(writePos,delayL,mask);
+   float R=ReadFrac(writePos,delayR,mask);
    writePos=(writePos+1)&mask;
    // 2-pole low-pass (two cascaded one-pole stages per ear)
-   float cA=cl+(qcl-cl)*u, cB=cr+(qcr-cr)*u;
-   lpL+=cA*(L-lpL); lp2L+=cA*(lpL-lp2L);
-   lpR+=cB*(R-lpR); lp2R+=cB*(lpR-lp2R);
+   float coefL=cl+(qcl-cl)*u, coefR=cr+(qcr-cr)*u;
+   lpL+=coefL*(L-lpL); lp2L+=coefL*(lpL-lp2L);
+   lpR+=coefR*(R-lpR); lp2R+=coefR*(lpR-lp2R);
    data[off+0]=lp2L*(gl+(qgl-gl)*u);
    data[off+1]=lp2R*(gr+(qgr-gr)*u);
    for(int c=2;c<channels;c++)data[off+c]=0f;
