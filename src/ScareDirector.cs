@@ -1346,7 +1346,7 @@ namespace DreadAmbience
                 f.reverbPreset = AudioReverbPreset.Cave;
             }
 
-            float stated = clip.length;
+            float len = clip.length;
             // Starts at a random point but leaves at least maxDuration + 0.5 s of clip. Example: a
             // 10 s clip cut to 3 s starts anywhere in the first 6.5 s. Clips not more than 1 s
             // longer than the cut play from the start.
@@ -1355,13 +1355,13 @@ namespace DreadAmbience
             src.Play();
             // Clips cut short fade out over 0.8 s after maxDuration. The object outlives the cut
             // by 1.5 s so the fade completes.
-            if (maxDuration > 0f && maxDuration < stated)
+            if (maxDuration > 0f && maxDuration < len)
             {
                 StartCoroutine(FadeOutAfter(src, maxDuration));
                 Destroy(go, maxDuration + 1.5f);
             }
             else
-                Destroy(go, stated + 1.5f);
+                Destroy(go, len + 1.5f);
         }
 
         /// <summary>
@@ -2116,15 +2116,14 @@ namespace DreadAmbience
         {
             bool built = GameSounds.Built;
             List<string> opts = new List<string>();
-            // `outside` only records whether a step clip is available.
-            bool outside = StepClip(p) != null;
+            bool hasSteps = StepClip(p) != null;
             void Add(string key, bool ok, int weight = 1) { if (ok) for (int i = 0; i < weight; i++) opts.Add(key); }
             switch (w)
             {
                 case "Stormy":
                     Add("static", built && GameSounds.StormStatic != null, 2);
                     Add("strike", CustomSounds.Has("thunder"), 2);
-                    Add("cover", outside && (CustomSounds.Has("thunder") || GameSounds.Thunder.Count > 0), 2);
+                    Add("cover", hasSteps && (CustomSounds.Has("thunder") || GameSounds.Thunder.Count > 0), 2);
                     Add("callout", CustomSounds.Has("callout"), 1);
                     break;
                 case "Rainy":
@@ -2134,7 +2133,7 @@ namespace DreadAmbience
                     break;
                 case "Foggy":
                     Add("horn", built && GameSounds.HornFar != null, 2);
-                    Add("pacer", outside, 3);
+                    Add("pacer", hasSteps, 3);
                     Add("breath", CustomSounds.Has("breath"), 2);
                     Add("callout", CustomSounds.Has("callout"), 2);
                     break;
@@ -2148,12 +2147,12 @@ namespace DreadAmbience
                     Add("cough", CustomSounds.Has("cough"), 3);
                     Add("skitter", (built && GameSounds.SpiderSteps.Count > 0) || CustomSounds.Has("brush"), 2);
                     Add("callout", CustomSounds.Has("callout"), 1);
-                    Add("pacer", outside, 1);
+                    Add("pacer", hasSteps, 1);
                     break;
                 case "Eclipsed":
                     Add("quiet", (built && (GameSounds.BaboonScreams.Count > 0 || GameSounds.GiantCry != null)) || CustomSounds.Has("distant"), 2);
                     Add("caw", built && GameSounds.BaboonLaughs.Count > 0, 2);
-                    Add("pacer", outside, 2);
+                    Add("pacer", hasSteps, 2);
                     break;
             }
             List<string> fresh = new List<string>();
@@ -2477,15 +2476,15 @@ namespace DreadAmbience
             // Spread out three times in four when preferNowhere is set, otherwise half the time.
             bool toNowhere = preferNowhere ? rng.Next(4) > 0 : rng.Next(2) == 0;
             Transform cam = p.gameplayCamera != null ? p.gameplayCamera.transform : p.transform;
-            // `back` holds the flattened view direction. Subtracting it places sounds behind.
-            Vector3 back = cam.forward; back.y = 0; back.Normalize();
-            float baseAng = Mathf.Atan2(back.x, back.z) * Mathf.Rad2Deg;
+            // The flattened view direction. Subtracting it places sounds behind.
+            Vector3 fwd = cam.forward; fwd.y = 0; fwd.Normalize();
+            float baseAng = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
             if (!toNowhere)
             {
                 Plugin.Log.LogInfo("Whisper: from behind you (it stays behind you)");
                 // Pinned 180° ± 22°, at 2–2.8 m and a little above the head.
                 float angle = 180f + R(-22f, 22f);
-                Vector3 behind = cam.position - back * 2.4f;
+                Vector3 behind = cam.position - fwd * 2.4f;
                 BinauralSource src = Spatial.Play(clip, behind, Vol(vol * 0.75f), 1.5f, 20f, default, 0f, false, this);
                 if (src == null) return;
                 HeadAnchor pin = src.gameObject.AddComponent<HeadAnchor>();
