@@ -226,18 +226,17 @@ namespace DreadAmbience
             if (near == null) yield break;
             Plugin.Log.LogInfo($"Event: a light {bestDist:0}m away buzzes and pops");
             Spawn(buzz, near.transform.position, Vol(0.9f), 1f, 1.5f, 30f, true);
-            Light light = near;
             float popAt = Time.time + 2.4f;
-            while (Time.time < popAt && light != null)
+            while (Time.time < popAt && near != null)
             {
                 // Each flicker frame has the light on two times in three.
-                light.enabled = rng.Next(3) > 0;
+                near.enabled = rng.Next(3) > 0;
                 yield return new WaitForSeconds(R(0.04f, 0.18f));
             }
-            if (light != null) light.enabled = false;
+            if (near != null) near.enabled = false;
             yield return new WaitForSeconds(R(10f, 20f));
             // Turned back on after the dark spell. Only lights that were on were chosen.
-            if (light != null) light.enabled = true;
+            if (near != null) near.enabled = true;
         }
 
         /// <summary>A pipe burst somewhere close (falling glass in the manor, rocks in the
@@ -990,12 +989,11 @@ namespace DreadAmbience
             // PickDoor, FindWallBeside and StepClip are only probed here for availability. The
             // event later picks again, so it may use a different door, wall or clip.
             Add("door", Plugin.Doors.Value && PickDoor(p, 5f, 24f) != null, 3);
-            Add("crawl", Plugin.CeilingCrawl.Value && ((GameSounds.VentCrawl != null || CustomSounds.Has("crawl"))), 2);
+            Add("crawl", Plugin.CeilingCrawl.Value && (GameSounds.VentCrawl != null || CustomSounds.Has("crawl")), 2);
             Add("musicbox", Plugin.MusicBox.Value && CustomSounds.Has("musicbox"), 1);
             Add("radio", Plugin.Radio.Value && FindWalkie(p) != null, 3);
             Add("handle", Plugin.HandleRattle.Value && CustomSounds.Has("handle") && PickDoor(p, 1.5f, 7f) != null, 3);
-            Vector3 wallAutoTarget;
-            Add("scratch", Plugin.WallScratch.Value && CustomSounds.Has("scratch") && FindWallBeside(p, out wallAutoTarget), 3);
+            Add("scratch", Plugin.WallScratch.Value && CustomSounds.Has("scratch") && FindWallBeside(p, out _), 3);
             Add("drag", Plugin.Dragging.Value && CustomSounds.Has("drag"), 2);
             Add("runner", Plugin.Runner.Value && StepClip(p) != null, 2);
             Add("bulb", Plugin.LightBulb.Value && CustomSounds.Has("bulb"), 2);
@@ -1018,8 +1016,7 @@ namespace DreadAmbience
                     }
                     else
                     {
-                        AudioClip eStep = Pick(SoundBank.StepsSlow);
-                        PlayBehind(p, eStep, 0.85f, 5f, 0.6f);
+                        PlayBehind(p, Pick(SoundBank.StepsSlow), 0.85f, 5f, 0.6f);
                     }
                     break;
                 case "skitter":
