@@ -97,20 +97,20 @@ public class DreadDirector : MonoBehaviour
                 var bedList = new List<BinauralSource>();
                 var weights = new List<float>();
                 var keys = new List<string>();
-                foreach (string g in new[] { "dronea", "droneb", "dronec" })
+                foreach (string key in new[] { "dronea", "droneb", "dronec" })
                 {
-                    var clip = CustomSounds.Pick(g);
+                    var clip = CustomSounds.Pick(key);
                     if (clip == null) continue;
                     for (int copy = 0; copy < 2; copy++)
                     {
-                        var emitter = Spatial.Loop(clip, g + copy, transform, 14f, 90f);
+                        var emitter = Spatial.Loop(clip, key + copy, transform, 14f, 90f);
                         if (emitter != null)
                         {
                             bedList.Add(emitter);
-                            keys.Add(g);
+                            keys.Add(key);
                             // Weights run in step with bed and bedKeys. Each key adds two
                             // emitters, so there are at most six.
-                            weights.Add(g == "dronea" ? 0.8f : g == "droneb" ? 0.7f : 0.55f);
+                            weights.Add(key == "dronea" ? 0.8f : key == "droneb" ? 0.7f : 0.55f);
                         }
                     }
                 }
@@ -225,7 +225,7 @@ public class DreadDirector : MonoBehaviour
             {
                 // A little low and in front of the head, so it sits in the chest,
                 // and parented to the camera so it does not drift as it turns.
-                var emitter = Spatial.Play(clip, cam.position - cam.up * 0.35f + cam.forward * 0.05f, hv, 0.8f, 6f, default, 0f, false, null, false);
+                var emitter = Spatial.Play(clip, cam.position - cam.up * 0.35f + cam.forward * 0.05f, hv, 0.8f, 6f);
                 if (emitter != null)
                 {
                     emitter.transform.SetParent(cam, true);
@@ -258,7 +258,7 @@ public class DreadDirector : MonoBehaviour
             var cam = Player != null && Player.gameplayCamera != null ? Player.gameplayCamera.transform : null;
             if (cam != null)
             {
-                var emitter = Spatial.Play(clip, cam.position + ThreatDir(cam) * 3.5f, stingVol, 4f, 40f, default, 0f, false, null, false);
+                var emitter = Spatial.Play(clip, cam.position + ThreatDir(cam) * 3.5f, stingVol, 4f, 40f);
                 if (emitter != null)
                     emitter.GetComponent<AudioSource>().pitch = pitch;
             }
@@ -539,7 +539,7 @@ public class DreadDirector : MonoBehaviour
         float dist = 12f + (float)rng.NextDouble() * 14f;
         var pos = player.transform.position + new Vector3(Mathf.Cos(a) * dist, (float)rng.NextDouble() * 4f - 1f, Mathf.Sin(a) * dist);
         var clip = CustomSounds.Pick("groan") ?? SoundBank.Events[rng.Next(SoundBank.Events.Length)];
-        var emitter = Spatial.Play(clip, pos, Plugin.EventsVolume.Value * Plugin.MasterVolume.Value, 6f, 55f, default, 0f, false, null, false);
+        var emitter = Spatial.Play(clip, pos, Plugin.EventsVolume.Value * Plugin.MasterVolume.Value, 6f, 55f);
         if (emitter != null)
             emitter.GetComponent<AudioSource>().pitch = 0.88f + (float)rng.NextDouble() * 0.2f;
     }

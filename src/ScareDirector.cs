@@ -678,7 +678,7 @@ namespace DreadAmbience
                 float d = R(12f, 20f);
                 pos = p.transform.position + new Vector3(Mathf.Cos(ang) * d, R(-0.5f, 1.5f), Mathf.Sin(ang) * d);
             }
-            Spatial.Play(box, pos, Vol(0.7f), 2f, 45f, default, 0f, false);
+            Spatial.Play(box, pos, Vol(0.7f), 2f, 45f);
         }
 
         // ------------------------------------------------------------- your own walkie
