@@ -52,8 +52,7 @@ namespace DreadAmbience
                 hpPrev = x; hp1 = hp;
                 lp1 += cLp * (hp - lp1);
                 lp2 += cLp * (lp1 - lp2);
-                float y = lp2;
-                y = (float)Math.Tanh(y * 5f) * 0.55f;
+                float y = (float)Math.Tanh(lp2 * 5f) * 0.55f;
                 // hold each quantized value for a few samples to roughen the voice
                 if (holdCount-- <= 0) { hold = Mathf.Round(y * 20f) / 20f; holdCount = 3; }
                 y = hold;

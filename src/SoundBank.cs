@@ -42,7 +42,7 @@ public static class SoundBank
     /// <summary>Render a raw clip set off the main thread; safe to call from a Task.</summary>
     public static Raw GenerateAll()
     {
-        var r = new Raw
+        return new Raw
         {
             Drone     = GenDrone(),
             Tension   = GenTension(),
@@ -67,10 +67,9 @@ public static class SoundBank
             JumpHits  = new[] { GenJumpHit(151), GenJumpHit(152) },
             Custom    = CustomSounds.LoadRaw(),
         };
-        return r;
     }
 
-    /// <summary>Build an indexed set of clips ("ALIAS0", "ALIAS1", ...) for random pick.</summary>
+    /// <summary>Build an indexed set of clips ("prefix0", "prefix1", ...) for random pick.</summary>
     private static AudioClip[] MakeAll(string prefix, float[][] data)
     {
         var arr = new AudioClip[data.Length];
@@ -748,7 +747,7 @@ public static class SoundBank
         }, 9f);
 
         var drop = Noise(n, seed + 10);
-        BandPass(drop, i => 2100f + 120f * (float)Math.Sin(7f * TwoPi * i / 44100f + 1f), 11f);
+        BandPass(drop, i => 2100f + 120f * (float)Math.Sin(7f * TwoPi * i / SampleRate + 1f), 11f);
 
         double phase = 0;
         for (var i = 0; i < n; i++)
