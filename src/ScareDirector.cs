@@ -1347,8 +1347,8 @@ namespace DreadAmbience
             // Starts at a random point but leaves at least maxDuration + 0.5 s of clip. Example: a
             // 10 s clip cut to 3 s starts anywhere in the first 6.5 s. Clips not more than 1 s
             // longer than the cut play from the start.
-            if (randomStart && maxDuration > 0f && clip.length > maxDuration + 1.0f)
-                src.time = R(0f, clip.length - maxDuration - 0.5f);
+            if (randomStart && maxDuration > 0f && len > maxDuration + 1.0f)
+                src.time = R(0f, len - maxDuration - 0.5f);
             src.Play();
             // Clips cut short fade out over 0.8 s after maxDuration. The object outlives the cut
             // by 1.5 s so the fade completes.
